@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using System.Threading.Tasks;
 using System.Xml;
 using CmspDatabase;
 using Common;
@@ -50,12 +51,16 @@ namespace Tests
             Assert.Same(soap12, Assert.ThrowsAny<FaultException>(() => IntegrationExceptionHandler.HandleSoapFault12(soap12, System1)));
         }
 
-        [Fact]
-        public void HandleSoapFault11_NoCodeFromDetail_RethrowsTheOriginalFault()
+        [Fact(Timeout = 10000)]
+        public async Task HandleSoapFault11_NoCodeFromDetail_RethrowsTheOriginalFault()
         {
             FaultException fault = Soap11Fault("<Code>E100</Code><ErrorMessage>Account not found</ErrorMessage>");
             Assert.Same(fault, Assert.ThrowsAny<FaultException>(() => IntegrationExceptionHandler.HandleSoapFault11(fault, System1, new List<FaultDetailNodes>())));
             Assert.Same(fault, Assert.ThrowsAny<FaultException>(() => IntegrationExceptionHandler.HandleSoapFault11(fault, System1, Nodes())));
+
+            // Text directly in the detail is passed over, not read forever.
+            FaultException text = Soap11Fault("Account not found");
+            await Task.Run(() => Assert.Same(text, Assert.ThrowsAny<FaultException>(() => IntegrationExceptionHandler.HandleSoapFault11(text, System1, Nodes()))));
         }
 
         [Fact]
@@ -75,9 +80,10 @@ namespace Tests
         }
 
         [Fact]
-        public void Lookup_NullMessageIdBecomesEmpty_FirstOfTwoRowsIsUsed()
+        public void Lookup_NullValuesBecomeEmptyAndZero_FirstOfTwoRowsIsUsed()
         {
             AssertData(Handle12("E300"), 3, string.Empty, "E300", "Reason text");
+            AssertData(Handle12("E500"), 0, "MSG-500", "E500", "Reason text");
             AssertData(Handle12("E400"), 1, "MSG-401", "E400", "Reason text");
         }
 

@@ -111,9 +111,9 @@ namespace WCFSoapFaultHandler
                     // A database NULL arrives as DBNull, not null, so it becomes an empty string
                     // through ToString rather than through this check.
                     data.CmspMessageId = (Id == null) ? string.Empty : Id.ToString();
-                    // Throws if DisplayTypeId is NULL in the first row, since DBNull cannot be
-                    // converted to Int32.
-                    data.DisplayTypeId = Convert.ToInt32(dt.Rows[index]["DisplayTypeId"]);
+                    // A NULL DisplayTypeId in the first row becomes 0, the holder's default, as
+                    // DBNull cannot be converted to Int32.
+                    data.DisplayTypeId = dt.Rows[index].IsNull("DisplayTypeId") ? 0 : Convert.ToInt32(dt.Rows[index]["DisplayTypeId"]);
                 }
             }
             return data;
@@ -134,8 +134,8 @@ namespace WCFSoapFaultHandler
                 {
                     using (XmlDictionaryReader detailReader = fault.GetReaderAtDetailContents())
                     {
-                        // Each pass must advance the reader, by reading an element or an end tag,
-                        // or this loop would not finish.
+                        // Each pass advances the reader, by reading an element, an end tag or
+                        // other content such as text, so this loop finishes.
                         while (detailReader.EOF == false)
                         {
                             if (detailReader.NodeType != XmlNodeType.EndElement)
@@ -150,6 +150,8 @@ namespace WCFSoapFaultHandler
                                     // element, so text-only elements are expected here.
                                     val = detailReader.ReadElementString();
                                 }
+                                else
+                                    detailReader.Read();
 
                                 // Once we find the target node, retrieve the value that it contains and set it into the dictionary keyed on Error code or error 
                                 // message as specified by the detailNodes list.
